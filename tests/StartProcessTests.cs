@@ -116,18 +116,15 @@ public class StartProcessTests : IDisposable
             key + "M,MultiString,lines.txt",
             key + "U,Other,plain");
 
-        const string folder = ".mono/registry/CurrentUser/software/test";
-        (string, string)[] expected =
+        string Stored(string name)
         {
-            ("S", "string"), ("D", "int"), ("Q", "qword"), ("E", "expand"), ("M", "string-array"), ("U", "string"),
-        };
-        Assert.Equal(expected, expected.Select(e => (e.Item1, (string)Value(folder, e.Item1).Attribute("type")!)));
-        Assert.Equal("text", Value(folder, "S").Value);
-        Assert.Equal("42", Value(folder, "D").Value);
-        Assert.Equal("5000000000", Value(folder, "Q").Value);
-        Assert.Equal("%PATH%\\bin", Value(folder, "E").Value);
-        Assert.Equal(new[] { "one", "two" }, Value(folder, "M").Elements("string").Select(s => s.Value));
-        Assert.Equal("plain", Value(folder, "U").Value);
+            var value = Value(".mono/registry/CurrentUser/software/test", name);
+            var strings = value.Elements("string").Select(e => e.Value);
+            return $"{value.Attribute("type")!.Value} {(strings.Any() ? string.Join("|", strings) : value.Value)}";
+        }
+        Assert.Equal(
+            new[] { "string text", "int 42", "qword 5000000000", "expand %PATH%\\bin", "string-array one|two", "string plain" },
+            new[] { "S", "D", "Q", "E", "M", "U" }.Select(Stored));
     }
 
     [Theory]
