@@ -229,6 +229,7 @@ namespace StartProcess
 
                     if (strLine.Trim() != "")
                     if (!strLine.StartsWith("//", StringComparison.Ordinal))
+                    try
                     {
                         Array.Clear(DataArray, 0, DataArray.Length);
 
@@ -272,9 +273,14 @@ namespace StartProcess
                             RunProcess(strLine);
                         }
                     }
+                    catch (Exception ex)
+                    {
+                        WriteLogFile("執行【" + strLine + "】時發生錯誤：" + ex.Message);
+                    }
                 }
 
             }
+            objReader.Close();
 
         }
 
@@ -324,6 +330,7 @@ namespace StartProcess
 
                     MyProcess.WaitForExit();
                     object errCode = MyProcess.ExitCode;
+                    MyProcess.Close();
 
                     WriteLogFile("[RunProcess] " + errCode);
                 }
@@ -356,7 +363,6 @@ namespace StartProcess
                 else if (ValueType == "MultiString".ToUpper())
                 {
                     regValType = Microsoft.Win32.RegistryValueKind.MultiString;
-                    valueNames = File.ReadAllText(t_DataArray[4], Encoding.Default).Replace("\r", "").Split('\n');
                 }
                 else if (ValueType == "QWord".ToUpper())
                 {
@@ -375,7 +381,15 @@ namespace StartProcess
                 {
                     if (regValType == Microsoft.Win32.RegistryValueKind.MultiString)
                     {
+                        valueNames = File.ReadAllText(t_DataArray[4], Encoding.Default).Replace("\r", "").Split('\n');
                         My.MyProject.Computer.Registry.SetValue(t_DataArray[1], t_DataArray[2], valueNames, regValType);
+                    }
+                    else if (regValType == Microsoft.Win32.RegistryValueKind.Binary)
+                    {
+                        byte[] binaryValue = new byte[(t_DataArray[4].Length + 1) / 2];
+                        for (int i = 0; i < binaryValue.Length; i++)
+                            binaryValue[i] = Convert.ToByte(t_DataArray[4].Substring(i * 2, 2), 16);
+                        My.MyProject.Computer.Registry.SetValue(t_DataArray[1], t_DataArray[2], binaryValue, regValType);
                     }
                     else
                     {

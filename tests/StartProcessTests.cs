@@ -109,11 +109,13 @@ public class StartProcessTests : IDisposable
         const string key = "REGEDIT,HKEY_CURRENT_USER\\Software\\Test,";
 
         RunBatch(
+            key + "X,MultiString,missing.txt", // logged, and the next lines still run
             key + "S,String,text",
             key + "D,DWord,42",
             key + "Q,QWord,5000000000",
             key + "E,ExpandString,%PATH%\\bin",
             key + "M,MultiString,lines.txt",
+            key + "B,Binary,0aff10",
             key + "U,Other,plain");
 
         string Stored(string name)
@@ -123,8 +125,8 @@ public class StartProcessTests : IDisposable
             return $"{value.Attribute("type")!.Value} {(strings.Any() ? string.Join("|", strings) : value.Value)}";
         }
         Assert.Equal(
-            new[] { "string text", "int 42", "qword 5000000000", "expand %PATH%\\bin", "string-array one|two", "string plain" },
-            new[] { "S", "D", "Q", "E", "M", "U" }.Select(Stored));
+            new[] { "string text", "int 42", "qword 5000000000", "expand %PATH%\\bin", "string-array one|two", "bytearray " + Convert.ToBase64String(new byte[] { 0x0a, 0xff, 0x10 }), "string plain" },
+            new[] { "S", "D", "Q", "E", "M", "B", "U" }.Select(Stored));
     }
 
     [Theory]
