@@ -67,7 +67,7 @@ namespace StartProcess.My
             [EditorBrowsable(EditorBrowsableState.Never)]
             public override bool Equals(object o)
             {
-                return base.Equals(RuntimeHelpers.GetObjectValue(o));
+                return base.Equals(o);
             }
 
             [EditorBrowsable(EditorBrowsableState.Never)]
@@ -94,7 +94,7 @@ namespace StartProcess.My
             [DebuggerHidden]
             private static T Create__Instance__<T>(T instance) where T : new()
             {
-                if ((object)instance == null)
+                if (instance == null)
                 {
                     return Activator.CreateInstance<T>();
                 }
@@ -126,7 +126,7 @@ namespace StartProcess.My
                 [DebuggerHidden]
                 get
                 {
-                    if ((object)m_ThreadStaticValue == null)
+                    if (m_ThreadStaticValue == null)
                     {
                         m_ThreadStaticValue = Activator.CreateInstance<T>();
                     }
@@ -185,12 +185,11 @@ namespace StartProcess
                     }
                     break;
                 case 2:
-                    BatchFileName = Arguments[1].ToString().Trim();
+                    BatchFileName = Arguments[1].Trim();
                     break;
                 case 3:
-                    string SourceFileName = Arguments[1].ToString().Trim();
-                    string ResultFileName;
-                    ResultFileName = Arguments[2].ToString().Trim();
+                    string SourceFileName = Arguments[1].Trim();
+                    string ResultFileName = Arguments[2].Trim();
                     File.Copy(SourceFileName, ResultFileName, true);
                     break;
                 default:
@@ -199,12 +198,12 @@ namespace StartProcess
 
             WriteLogFile("[Main]----路徑 (" + BatchFileName + ")----");
 
-            if (BatchFileName.ToString().Trim() == "Debug.txt")
+            if (BatchFileName.Trim() == "Debug.txt")
             {
                 CheckDebug = true;
             }
 
-            if (BatchFileName.ToString().Trim() == "" || BatchFileName == null)
+            if (BatchFileName.Trim() == "" || BatchFileName == null)
             {
                 WriteLogFile("BatchFileName:[" + BatchFileName + "]-->輸入錯誤!");
                 return;
@@ -286,7 +285,7 @@ namespace StartProcess
 
         private static void RunURL(string p_BatchString)
         {
-            WriteLogFile("SendURL : " + p_BatchString.ToString().Trim());
+            WriteLogFile("SendURL : " + p_BatchString.Trim());
             try
             {
                 System.Net.HttpWebRequest request = (System.Net.HttpWebRequest)WebRequest.Create(p_BatchString);
@@ -297,7 +296,7 @@ namespace StartProcess
                 int result = (int)response.StatusCode;
                 response.Close();
                 request.Abort();
-                WriteLogFile("Response : " + result.ToString().Trim());
+                WriteLogFile("Response : " + result);
             }
             catch (System.Net.WebException ex)
             {
@@ -311,7 +310,7 @@ namespace StartProcess
 
         private static void RunProcess(string p_BatchString)
         {
-            Process MyProcess = default(Process);
+            Process MyProcess = null;
 
             try
             {
@@ -329,7 +328,7 @@ namespace StartProcess
                     }
 
                     MyProcess.WaitForExit();
-                    object errCode = MyProcess.ExitCode;
+                    int errCode = MyProcess.ExitCode;
                     MyProcess.Close();
 
                     WriteLogFile("[RunProcess] " + errCode);
@@ -343,7 +342,7 @@ namespace StartProcess
 
             private static void RunRegedit(string[] t_DataArray, string t_BatchString)
             {
-                string[] valueNames = default(string[]);
+                string[] valueNames;
                 Microsoft.Win32.RegistryValueKind regValType;
 
                 string ValueType = t_DataArray[3].ToUpper();
