@@ -342,7 +342,6 @@ namespace StartProcess
 
             private static void RunRegedit(string[] t_DataArray, string t_BatchString)
             {
-                string[] multiStringValue;
                 Microsoft.Win32.RegistryValueKind regValType;
 
                 string ValueType = t_DataArray[3].ToUpper();
@@ -380,7 +379,7 @@ namespace StartProcess
                 {
                     if (regValType == Microsoft.Win32.RegistryValueKind.MultiString)
                     {
-                        multiStringValue = File.ReadAllText(t_DataArray[4], Encoding.Default).Replace("\r", "").Split('\n');
+                        string[] multiStringValue = File.ReadAllText(t_DataArray[4], Encoding.Default).Replace("\r", "").Split('\n');
                         My.MyProject.Computer.Registry.SetValue(t_DataArray[1], t_DataArray[2], multiStringValue, regValType);
                     }
                     else if (regValType == Microsoft.Win32.RegistryValueKind.Binary)
